@@ -276,8 +276,9 @@ class EcosPlayer : Window
     {
         mini = !mini;
         // Size and state are saved only on entering mini. The window is set to Normal first,
-        // because Width and Height have no visible effect while maximized.
-        if (mini) { oldWidth = ActualWidth; oldHeight = ActualHeight; oldState = WindowState; WindowState = System.Windows.WindowState.Normal; }
+        // because Width and Height have no visible effect while maximized. A maximized window keeps
+        // its normal size from RestoreBounds.
+        if (mini) { bool max = WindowState == System.Windows.WindowState.Maximized; oldWidth = max ? RestoreBounds.Width : ActualWidth; oldHeight = max ? RestoreBounds.Height : ActualHeight; oldState = WindowState; WindowState = System.Windows.WindowState.Normal; }
         stage.Visibility = mini ? Visibility.Collapsed : Visibility.Visible;
         compact.Visibility = mini ? Visibility.Visible : Visibility.Collapsed;
         Topmost = mini;
