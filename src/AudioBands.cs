@@ -133,12 +133,12 @@ internal sealed class AudioBands : IDisposable {
         }
         public float[] Levels(double seconds) {
             float[] output = new float[Count];
-            long target = (long)(seconds * 10000000);
+            long target = (long)(seconds * TimeSpan.TicksPerSecond);
             // Times are in 100 ns units. A seek happens only if the target is more than 1 ms
             // before the buffer or past stamp + max(1 s, buffer length) + 0.5 s. For 44100 Hz
             // stereo, a 17640-byte buffer lasts 0.1 s, so targets up to 1.5 s ahead are reached by
             // reading forward.
-            if (target < stamp - 10000 || target > stamp + Math.Max(10000000L, (long)pcm.Length * 10000000 / (channels * 2L * rate)) + 5000000) {
+            if (target < stamp - TimeSpan.TicksPerMillisecond || target > stamp + Math.Max(TimeSpan.TicksPerSecond, (long)pcm.Length * TimeSpan.TicksPerSecond / (channels * 2L * rate)) + 5000000) {
                 // Type 20 marks a 64-bit integer. The seek lands 0.3 s early, not before 0,
                 // because decoding may resume after the requested time.
                 MF.Position p = new MF.Position { type = 20, value = Math.Max(0, target - 3000000) };
@@ -150,7 +150,7 @@ internal sealed class AudioBands : IDisposable {
             // zero.
             for (int attempt = 0; attempt < 160; attempt++) {
                 int frames = pcm.Length / (channels * 2);
-                long offset = (target - stamp) * rate / 10000000;
+                long offset = (target - stamp) * rate / TimeSpan.TicksPerSecond;
                 // A negative offset also passes, when the buffer starts after the target.
                 if (frames > 0 && offset < frames) {
                     // More than 40 ms of gap means the target was skipped, so zeros are returned.

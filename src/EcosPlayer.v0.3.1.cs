@@ -31,7 +31,7 @@ class EcosPlayer : Window
     readonly Image cover = new Image { Stretch = Stretch.Uniform };
     readonly AudioBands analysis = new AudioBands();
     readonly Canvas spectrum = new Canvas { IsHitTestVisible = false, ClipToBounds = true };
-    readonly Border[] bars = new Border[18];
+    readonly Border[] bars = new Border[AudioBands.Count];
     readonly DispatcherTimer animation = new DispatcherTimer();
     readonly TextBlock title = new TextBlock(), heading = new TextBlock(), clock = new TextBlock(), miniTitle = new TextBlock();
     readonly Slider seek = new Slider(), volume = new Slider();
