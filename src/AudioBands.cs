@@ -127,7 +127,7 @@ internal sealed class AudioBands : IDisposable {
                 IntPtr address; int max, length;
                 MF.Check(((MF.LockFn)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(buffer), 3 * IntPtr.Size), typeof(MF.LockFn)))(buffer, out address, out max, out length));
                 try { pcm = new byte[length]; Marshal.Copy(address, pcm, 0, length); }
-                finally { ((MF.Simple)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(buffer), 4 * IntPtr.Size), typeof(MF.Simple)))(buffer); }
+                finally { ((MF.Unlock)Marshal.GetDelegateForFunctionPointer(Marshal.ReadIntPtr(Marshal.ReadIntPtr(buffer), 4 * IntPtr.Size), typeof(MF.Unlock)))(buffer); }
                 return true;
             } finally { MF.Drop(buffer); MF.Drop(sample); }
         }
@@ -208,7 +208,7 @@ internal sealed class AudioBands : IDisposable {
         internal delegate int BufferFn(IntPtr p, out IntPtr buffer);
         internal delegate int LockFn(IntPtr p, out IntPtr data, out int max, out int length);
         internal delegate int Seek(IntPtr p, ref Guid format, ref Position position);
-        internal delegate int Simple(IntPtr p);
+        internal delegate int Unlock(IntPtr p);
         /// <summary>
         /// This mirrors the PROPVARIANT layout. Its size of 24 covers the 64-bit version.
         /// </summary>

@@ -46,7 +46,7 @@ class EcosPlayer : Window
     readonly string[] audio = { ".mp3", ".wav", ".m4a", ".wma" };
     readonly string[] video = { ".mp4", ".wmv", ".m4v" };
     string folder = "", current = "", filter = "Música";
-    bool playing, manualUpdate, mini, shuffle, repeat;
+    bool playing, timerUpdate, mini, shuffle, repeat;
     string[] sequence = new string[0];
     Button play, smallPlay, heart, mix, loop;
     double oldWidth, oldHeight;
@@ -184,10 +184,10 @@ class EcosPlayer : Window
         if (!Directory.Exists(folder)) { if (files.Count > 0) { files.Clear(); ShowList(); } return; }
         try
         {
-            var current = Directory.GetFiles(folder).Where(Supported).OrderBy(Path.GetFileName, StringComparer.CurrentCultureIgnoreCase).ToList();
+            var found = Directory.GetFiles(folder).Where(Supported).OrderBy(Path.GetFileName, StringComparer.CurrentCultureIgnoreCase).ToList();
             // The list is rebuilt only when the file set changes, so periodic rescans keep the
             // selection and scroll position.
-            if (!files.SequenceEqual(current)) { files.Clear(); files.AddRange(current); ShowList(); }
+            if (!files.SequenceEqual(found)) { files.Clear(); files.AddRange(found); ShowList(); }
             else if (list.Items.Count == 0) ShowList();
         }
         catch (IOException) { }
@@ -249,18 +249,18 @@ class EcosPlayer : Window
     {
         // Queue entries deleted from disk are skipped. If none remain, it falls back to starting
         // the visible list.
-        string[] play = sequence.Where(File.Exists).ToArray();
-        if (play.Length == 0) { Toggle(); return; }
-        int index = Array.IndexOf(play, current), target = index + step;
+        string[] queue = sequence.Where(File.Exists).ToArray();
+        if (queue.Length == 0) { Toggle(); return; }
+        int index = Array.IndexOf(queue, current), target = index + step;
         // Shuffle adds an offset of 1 to Length-1, so it never picks the current track again. With
         // 5 tracks and index 2 the target is 3, 4, 0 or 1. A current track missing from the queue
         // (index -1) counts as 0.
-        if (shuffle && step > 0 && play.Length > 1) target = (Math.Max(0,index)+rng.Next(1,play.Length))%play.Length;
+        if (shuffle && step > 0 && queue.Length > 1) target = (Math.Max(0,index)+rng.Next(1,queue.Length))%queue.Length;
         // Only when a track ends by itself past the last entry without repeat does playback rewind
         // and pause. Manual skips always wrap. With shuffle on, target stays below Length, so the
         // queue never stops.
-        if (automatic && target >= play.Length && !repeat) { media.Position = TimeSpan.Zero; SetPlay(false); }
-        else OpenTrack(play[(target % play.Length + play.Length) % play.Length]);
+        if (automatic && target >= queue.Length && !repeat) { media.Position = TimeSpan.Zero; SetPlay(false); }
+        else OpenTrack(queue[(target % queue.Length + queue.Length) % queue.Length]);
     }
     void MoveFromSkin(object sender, MouseButtonEventArgs e)
     {
@@ -356,9 +356,9 @@ class EcosPlayer : Window
         { DockPanel.SetDock(button, Dock.Right); button.Width = 47; dock.Children.Add(button); }
         Label(miniTitle, 19); miniTitle.VerticalAlignment = VerticalAlignment.Center; miniTitle.Text="Ecos Player"; miniTitle.Background=Brushes.Transparent; miniTitle.MouseLeftButtonDown += MoveFromSkin; dock.Children.Add(miniTitle);
 
-        // manualUpdate is set while the timer writes seek.Value, so progress updates never seek
+        // timerUpdate is set while the timer writes seek.Value, so progress updates never seek
         // the media back.
-        seek.ValueChanged += delegate(object s, RoutedPropertyChangedEventArgs<double> e) { if (!manualUpdate && media.NaturalDuration.HasTimeSpan) media.Position = TimeSpan.FromSeconds(e.NewValue * media.NaturalDuration.TimeSpan.TotalSeconds); };
+        seek.ValueChanged += delegate(object s, RoutedPropertyChangedEventArgs<double> e) { if (!timerUpdate && media.NaturalDuration.HasTimeSpan) media.Position = TimeSpan.FromSeconds(e.NewValue * media.NaturalDuration.TimeSpan.TotalSeconds); };
         media.MediaEnded += delegate { Next(1, true); };
         media.MediaFailed += delegate { SetPlay(false); title.Text = "No se pudo abrir " + Path.GetFileName(current); };
         timer.Interval = TimeSpan.FromMilliseconds(400);
@@ -372,21 +372,21 @@ class EcosPlayer : Window
                 clock.Text = Time(media.Position) + "  /  " + Time(media.NaturalDuration.TimeSpan);
                 // While the user drags the thumb (mouse captured), the timer leaves the slider
                 // alone.
-                manualUpdate = true; if (!seek.IsMouseCaptureWithin) seek.Value = media.Position.TotalSeconds / media.NaturalDuration.TimeSpan.TotalSeconds; manualUpdate = false;
+                timerUpdate = true; if (!seek.IsMouseCaptureWithin) seek.Value = media.Position.TotalSeconds / media.NaturalDuration.TimeSpan.TotalSeconds; timerUpdate = false;
             }
         };
         Loaded += delegate
         {
             foreach (string p in Read("favoritos.txt")) favs.Add(p);
             string saved = Read("carpeta.txt").FirstOrDefault();
-            string documents = Path.Combine(Path.GetDirectoryName(typeof(EcosPlayer).Assembly.Location), "Mi colección");
+            string fallback = Path.Combine(Path.GetDirectoryName(typeof(EcosPlayer).Assembly.Location), "Mi colección");
             // Startup folder: the saved one if it still exists, else "Mi colección" beside the
             // executable, else My Music.
-            if (!Directory.Exists(saved) && !Directory.Exists(documents)) documents = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
+            if (!Directory.Exists(saved) && !Directory.Exists(fallback)) fallback = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
             if (!Directory.Exists(saved)) saved = null;
             // ShowList runs even when SetFolder returned early, so the heading and prompt are
             // filled in.
-            SetFolder(saved ?? documents, false); ShowList(); timer.Start();
+            SetFolder(saved ?? fallback, false); ShowList(); timer.Start();
             // Files given on the command line become the queue and start playing.
             var started = args.Where(p => File.Exists(p) && Supported(p)).Select(Path.GetFullPath).ToArray();
             if (started.Length > 0) { sequence = started; OpenTrack(started[0]); }
