@@ -269,8 +269,8 @@ class EcosPlayer : Window
         if (e.LeftButton != MouseButtonState.Pressed) return;
         // Mouse capture is released before the native call, and the press is marked handled so
         // nothing else reacts to it.
-        var helper = new WindowInteropHelper(this); var handle = helper.Handle; ReleaseCapture();
-        SendMessage(handle, 0xA1, new IntPtr(2), new IntPtr(GetMessagePos())); e.Handled = true;
+        ReleaseCapture();
+        SendMessage(new WindowInteropHelper(this).Handle, 0xA1, new IntPtr(2), new IntPtr(GetMessagePos())); e.Handled = true;
     }
     void Mini()
     {
